@@ -85,7 +85,7 @@ public static class Correlator
     /// <summary>
     /// In place. n must be a power of two. The inverse also divides by n.
     /// </summary>
-    private static void Fft(Complex[] data, bool inverse)
+    internal static void Fft(Complex[] data, bool inverse)
     {
         var n = data.Length;
         // Bit-reversal reordering, needed before the iterative butterflies.

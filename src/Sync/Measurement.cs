@@ -9,4 +9,8 @@ namespace SpeakerSync.Sync;
 public sealed record Measurement(
     string Id,
     double? LatencyMs,
-    int Heard);
+    int Heard)
+{
+    /// <summary>Whether a latency was settled on.</summary>
+    public bool Settled => LatencyMs.HasValue;
+}

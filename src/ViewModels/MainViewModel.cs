@@ -1258,7 +1258,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         {
             var outcome = await store.PurchaseAsync(window);
             AppLog.Info($"Buy in the Microsoft Store: {outcome}");
-            if (outcome == PurchaseOutcome.Succeeded)
+            if (outcome == PurchaseOutcome.Purchased)
             {
                 App.Unlocked();
                 trialTimer?.Stop();

@@ -45,8 +45,8 @@ public sealed partial class SpeakerViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(Title), nameof(Subtitle))]
     private string name;
 
-    public string Title => Audio.DeviceName.Split(Name).Title;
-    public string Subtitle => Audio.DeviceName.Split(Name).Subtitle;
+    public string Title => Audio.DeviceName.Split(Name).Device;
+    public string Subtitle => Audio.DeviceName.Split(Name).Driver;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(Glyph))]
