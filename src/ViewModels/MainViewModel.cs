@@ -1400,6 +1400,140 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     [RelayCommand]
     private void StopSync() => syncing?.Cancel();
 
+    /// <summary>
+    /// Measures every playing speaker, and the source unless it is muted, with the chosen microphone, and
+    /// gives each speaker the delay that lines it up.
+    /// </summary>
+    /// <param name="justTurnedOn">SpeakerSync was turned on just before, so the sync first waits for the speakers
+    /// to play, as it does when it turns SpeakerSync on itself.</param>
+    private async Task RunSync(bool justTurnedOn)
+    {
+        if (SelectedMicrophone is not { } microphone)
+        {
+            await Refuse("Choose a microphone first: Sync now listens with it.");
+            return;
+        }
+        var ticked = Speakers.Where(s => s.Enabled && s.Connected).ToList();
+        if (ticked.Count == 0)
+        {
+            await Refuse("Tick at least one connected speaker first.");
+            return;
+        }
+        if (!IsOn)
+        {
+            IsOn = true;
+            // A spent trial refuses the switch, and the sync stops there as the switch does.
+            if (refusingOn || !IsOn)
+            {
+                return;
+            }
+            justTurnedOn = true;
+        }
+        bool Plays(SpeakerViewModel speaker) => engine.StateOf(speaker.Id).Status == SpeakerStatus.Playing;
+        // Every 250 ms for up to 5 s: 20 looks at most.
+        for (var waited = 0; justTurnedOn && waited < SwitchWaitMs && !ticked.Any(Plays); waited += SwitchPollMs)
+        {
+            await Task.Delay(SwitchPollMs);
+        }
+        var playing = ticked.Where(Plays).ToList();
+        if (playing.Count == 0 || SelectedSource is not { } source)
+        {
+            await Refuse("None of the ticked speakers is playing, so there's nothing to sync.");
+            return;
+        }
+
+        Syncing = true;
+        SyncTrouble = false;
+        LessonSawSync();
+        var cancel = syncing = new CancellationTokenSource();
+        SourceSyncNote = "";
+        foreach (var speaker in Speakers)
+        {
+            speaker.SyncNote = "";
+        }
+        Recorder? heard = null, sourceHeard = null;
+        try
+        {
+            quietApps = AudioDevices.QuietOtherApps();
+            engine.Hush = true;
+            SyncStatus = "Getting quiet...";
+            // Waits for the sound already forwarded to drain from the delay lines.
+            await Task.Delay(SettleMs, cancel.Token);
+
+            heard = new Recorder(AudioDevices.Open(microphone.Id) ?? throw new COMException("The microphone isn't connected."));
+            (string Id, Recorder Rec)? measuredSource = null;
+            if (!SourceMuted && AudioDevices.Open(source.Id) is { } sourceDevice)
+            {
+                sourceHeard = new Recorder(sourceDevice, loopback: true);
+                measuredSource = (source.Id, sourceHeard);
+            }
+            var measured = await AutoSync.MeasureAsync(engine, heard, [.. playing.Select(s => s.Id)], (done, total) =>
+            {
+                // For example, the 3rd chirp of 9 shows as 1/3.
+                SyncProgress = (double)done / total;
+                SyncStatus = $"Listening to chirp {done} of {total}...";
+            }, cancel.Token, measuredSource);
+
+            // A speaker's chirp went through its delay line, so the delay it had is taken off its latency.
+            // For example, 250 ms heard with a 100 ms delay is 150 ms.
+            var latencies = measured.Select(m => playing.FirstOrDefault(s => s.Id == m.Id) is { } speaker && m.LatencyMs is { } ms
+                ? m with { LatencyMs = ms - speaker.DelayMs }
+                : m).ToList();
+            var (changes, negatives) = AutoSync.Delays(latencies, measuredSource?.Id);
+            foreach (var measurement in latencies)
+            {
+                if (measurement.Id == source.Id)
+                {
+                    SourceSyncNote = measurement.Settled ? "" : "The microphone didn't hear this device's chirp, so the speakers lined up among themselves.";
+                    continue;
+                }
+                var speaker = playing.First(s => s.Id == measurement.Id);
+                speaker.SyncNote = !measurement.Settled
+                    ? "Not heard: turn it up, or bring the microphone closer, and sync again."
+                    : negatives.TryGetValue(measurement.Id, out var lag)
+                        ? $"Plays {lag} ms behind {source.Name}, which can't wait. Mute {source.Name} so only the speakers play."
+                        : "";
+                if (changes.TryGetValue(measurement.Id, out var delay))
+                {
+                    // Saves it and reaches the engine through SpeakerChanged.
+                    speaker.DelayMs = delay;
+                }
+            }
+            var missed = latencies.Count(m => !m.Settled);
+            SyncTrouble = missed > 0 || heard.Failure is not null;
+            SyncStatus = heard.Failure is { } failure
+                ? "The microphone stopped while listening: " + failure.Message
+                : missed == 0
+                    ? "Synced: every speaker now plays in step."
+                    : $"Synced what was heard; {missed} {(missed == 1 ? "device wasn't" : "devices weren't")} heard (see the notes).";
+            AppLog.Info($"Sync: {SyncStatus}");
+        }
+        catch (OperationCanceledException)
+        {
+            SyncTrouble = true;
+            SyncStatus = "Sync stopped before it finished; the delays are as they were.";
+        }
+        catch (COMException ex)
+        {
+            SyncTrouble = true;
+            SyncStatus = "Couldn't listen: " + ex.Message;
+            AppLog.Warn("Sync couldn't listen", ex);
+        }
+        finally
+        {
+            engine.Hush = false;
+            engine.HissOn(null);
+            quietApps?.Dispose();
+            quietApps = null;
+            heard?.Dispose();
+            sourceHeard?.Dispose();
+            syncing = null;
+            cancel.Dispose();
+            Syncing = false;
+            SyncProgress = 0;
+        }
+    }
+
     // ---------- property changes ----------
 
     partial void OnSelectedSourceChanged(OutputDevice? oldValue, OutputDevice? newValue)
