@@ -1,3 +1,4 @@
+using BravoTra.Diagnostics;
 using NAudio.CoreAudioApi;
 using SpeakerSync.Audio;
 using SpeakerSync.Sync;
@@ -26,7 +27,20 @@ public sealed class AutoSyncTests
         using var microphone = new Recorder(AudioDevices.Open("mic")!);
         using var loopback = new Recorder(AudioDevices.Open("source")!, loopback: true);
 
-        var measured = await AutoSync.MeasureAsync(engine, microphone, ["near", "far"], (_, _) => { }, CancellationToken.None, ("source", loopback));
+        AppLog.Init("SpeakerSync.Tests");
+        Environment.SetEnvironmentVariable("SPEAKERSYNC_KEEP_SYNC_RECORDING", "1");
+        List<Measurement> measured;
+        try
+        {
+            measured = await AutoSync.MeasureAsync(engine, microphone, ["near", "far"], (_, _) => { }, CancellationToken.None, ("source", loopback));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("SPEAKERSYNC_KEEP_SYNC_RECORDING", null);
+        }
+        // The recording is kept for diagnosis, with where each of the 9 chirps was sent.
+        Assert.Equal(10, File.ReadAllLines(Path.Combine(AppLog.Folder, "sync-recording.txt")).Length);
+        Assert.True(new FileInfo(Path.Combine(AppLog.Folder, "sync-recording.wav")).Length > 44100);
 
         Assert.All(measured, m => Assert.True(m.Settled, m.Id));
         var latency = measured.ToDictionary(m => m.Id, m => m.LatencyMs!.Value);

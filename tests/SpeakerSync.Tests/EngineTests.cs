@@ -56,9 +56,6 @@ public sealed class EngineTests : IDisposable
         Assert.InRange(farAt - nearAt, 9600 - 240, 9600 + 240);
         Assert.Equal(SpeakerStatus.Playing, engine.StateOf("near").Status);
         Assert.Equal(SpeakerStatus.IsSource, engine.StateOf("source").Status);
-
-        var recent = new float[4096];
-        Assert.True(engine.ReadRecent(recent));
     }
 
     [Fact]
@@ -115,6 +112,10 @@ public sealed class EngineTests : IDisposable
         Thread.Sleep(500);
         Assert.InRange(near.Played(near.FrameNow - 4800, 4800).Max(), 0.001f, 0.02f);
         Assert.Equal(0, far.Played(far.FrameNow - 4800, 4800).Max());
+        // The level meters still read the source as it plays.
+        var recent = new float[4096];
+        Assert.True(engine.ReadRecent(recent));
+        Assert.InRange(recent.Max(), 0.45f, 0.55f);
 
         engine.Hush = false;
         Thread.Sleep(500);

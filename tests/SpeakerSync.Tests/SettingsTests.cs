@@ -32,7 +32,7 @@ public sealed class SettingsTests : IDisposable
         var loaded = Settings.Load(folder);
         Assert.Equal("source", loaded.SourceId);
         Assert.True(loaded.On);
-        Assert.Equal([1, 2, 3, 4, 5], loaded.Equalizer);
+        Assert.Equal([1, 2, 3, 4, 5], loaded.Equalizer!);
         Assert.Equal(("Near", true, 120, 80), (loaded.Speakers["near"].Name, loaded.Speakers["near"].Enabled, loaded.Speakers["near"].DelayMs, loaded.Speakers["near"].Volume));
     }
 }
