@@ -39,6 +39,9 @@ public partial class MainWindow : Window
         UnlockRow.BringIntoView();
     }
 
+    /// <summary>The lesson shows on the Speakers tab, so Help's "Show the lesson again" brings that tab up.</summary>
+    private void ShowLessonTab(object sender, RoutedEventArgs e) => Tabs.SelectedItem = MainTab;
+
     /// <summary>Windows' own settings can change the start-up entry meanwhile, so Settings reads it again when shown.</summary>
     private void TabChanged(object sender, SelectionChangedEventArgs e)
     {
