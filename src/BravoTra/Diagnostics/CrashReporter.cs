@@ -48,10 +48,12 @@ public static class CrashReporter
         CrashReporter.supportUrl = supportUrl;
         AppDomain.CurrentDomain.UnhandledException += (_, e) =>
             Crashed(e.ExceptionObject as Exception ?? new Exception(e.ExceptionObject?.ToString()), "An unhandled exception");
+        // Nothing closes over a task's unobserved exception, such as a licence check that fails after start-up has
+        // stopped waiting for it, so it is handled rather than reported as a crash.
         TaskScheduler.UnobservedTaskException += (_, e) =>
         {
             e.SetObserved();
-            Crashed(e.Exception, "A task's unobserved exception");
+            Handled(e.Exception, "A task's unobserved exception");
         };
         Application.Current.DispatcherUnhandledException += (_, e) =>
         {
