@@ -44,11 +44,13 @@ public sealed class AutoSyncTests
 
         Assert.All(measured, m => Assert.True(m.Settled, m.Id));
         var latency = measured.ToDictionary(m => m.Id, m => m.LatencyMs!.Value);
-        Assert.InRange(latency["far"] - latency["near"], 125, 135);
+        // Just started, the lines still close their start-up gap at up to 0.2 %, so far, chirped 3.1 s
+        // after near each round, can read up to 6.2 ms later: 130 ms comes out as 130 to about 137.
+        Assert.InRange(latency["far"] - latency["near"], 125, 140);
         Assert.InRange(latency["source"], 295, 305);
 
         var (changes, _) = AutoSync.Delays(measured.Where(m => m.Id != "source"));
-        Assert.InRange(changes["near"], 125, 135);
+        Assert.InRange(changes["near"], 125, 140);
         Assert.Equal(0, changes["far"]);
         // The source can't wait: far, slower than it, is left at 0 and reported.
         var (fixedChanges, negatives) = AutoSync.Delays(measured, fixedId: "source");
