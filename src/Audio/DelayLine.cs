@@ -49,8 +49,8 @@ public sealed class DelayLine
     int targetFrames;
 
     /// <summary>
-    /// How close the read position may come to what was last written before the line jumps back
-    /// to its target rather than reading past the writes.
+    /// How close the end of a buffer's read may come to what was last written before the line
+    /// jumps back to its target rather than reading past the writes.
     /// </summary>
     const int UnderrunFrames = 3;
 
@@ -195,8 +195,10 @@ public sealed class DelayLine
             {
                 double error = written - readPos - targetFrames;
                 // Beyond 150 ms either way (7200 frames at 48000 Hz), or with the read about to
-                // pass the writes, the line jumps instead of correcting its rate.
-                if(Math.Abs(error) > resyncFrames || written - readPos < UnderrunFrames)
+                // pass the writes within this buffer, the line jumps instead of correcting its
+                // rate. For example, 300 frames left before a 480-frame buffer fade out rather than
+                // play 300 and then cut to silence.
+                if(Math.Abs(error) > resyncFrames || written - readPos < frames * ratio + UnderrunFrames)
                     StartJump();
                 else
                 {
