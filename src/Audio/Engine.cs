@@ -28,7 +28,8 @@ public sealed class Engine : IDisposable
     volatile Exception? sourceFailure;
     long captured;
     int channels, sampleRate;
-    volatile DelayLine? hissLine;
+    /// <summary>The speaker, not its line, so a speaker started again hisses on its new line.</summary>
+    volatile Speaker? hissSpeaker;
 
     /// <summary>How loud the hiss is that stands in for the sound while it is hushed.</summary>
     const float HissLevel = 0.01f;
@@ -58,7 +59,7 @@ public sealed class Engine : IDisposable
     public bool Hush { get; set; }
 
     /// <summary>Which speaker plays the hiss, if any.</summary>
-    public void HissOn(string? id) => hissLine = id is not null && speakers.TryGetValue(id, out Speaker? speaker) ? speaker.Line : null;
+    public void HissOn(string? id) => hissSpeaker = id is not null && speakers.TryGetValue(id, out Speaker? speaker) ? speaker : null;
 
     /// <summary>
     /// Xorshift state. It must not be zero, since zero would stay zero and give no hiss.
@@ -425,7 +426,7 @@ public sealed class Engine : IDisposable
             // The count still advances while hushed, so the ticks stay in step once the hush ends.
             captured += frames; // ticks keep their time
             // Read once, so every line agrees on which one gets the hiss for this packet.
-            var on = hissLine;
+            var on = hissSpeaker?.Line;
             foreach(DelayLine line in lines)
                 line.Write(ReferenceEquals(line, on) ? hissed.AsSpan(0, samples.Length) : scratch.AsSpan(0, samples.Length));
             return;
