@@ -708,8 +708,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
         var connected = outputs.Where(o => o.Connected).ToList();
         // The list is rebuilt only when the connected ids or their order change, so the source
-        // picker isn't reset every 2 s.
-        if (!connected.Select(o => o.Id).SequenceEqual(Sources.Select(s => s.Id)))
+        // picker isn't reset every 2 s. The selected source kept below while not connected is left
+        // out of the comparison, since it is never among the connected ones.
+        if (!connected.Select(o => o.Id).SequenceEqual(Sources.Where(s => s.Connected || s.Id != SelectedSource?.Id).Select(s => s.Id)))
         {
             var keep = SelectedSource;
             var wasLoading = loading;
