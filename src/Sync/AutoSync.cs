@@ -301,7 +301,7 @@ public static class AutoSync
             // 30 ms lag and no delay.
             if (surplus < 0) negatives[m.Id] = (int)Math.Round(-surplus);
             // Example: largest 120 ms, device 45 ms gives 75 ms. Capped at 2000.
-            changes[m.Id] = Math.Clamp((int)Math.Round(surplus), 0, 2000);
+            changes[m.Id] = Math.Clamp((int)Math.Round(surplus), 0, DelayLine.MaxDelayMs);
         }
         return (changes, negatives);
     }

@@ -142,7 +142,7 @@ public sealed partial class EqualizerViewModel : ObservableObject
         // announcement each.
         loading = true;
         for (int i = 0; i < Bands.Count; i++)
-            Bands[i].Gain = i < gains.Length ? Math.Clamp(gains[i], -12, 12) : 0;
+            Bands[i].Gain = i < gains.Length ? Math.Clamp(gains[i], -Equalizer.MaxGainDb, Equalizer.MaxGainDb) : 0;
         loading = was;
 
         Match();
@@ -184,8 +184,8 @@ public sealed partial class EqualizerViewModel : ObservableObject
         {
             // A missing band reads as -120. Anything at or below that is left as is, so a boost
             // never lifts silence.
-            double level = i < levels.Count ? levels[i] : -120;
-            shown[i] = level <= -120
+            double level = i < levels.Count ? levels[i] : BandMeter.FloorDb;
+            shown[i] = level <= BandMeter.FloorDb
                 ? level
                 : level + ResponseDb(i) + (under?.ResponseDb(i) ?? 0);
         }

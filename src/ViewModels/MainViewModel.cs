@@ -1332,9 +1332,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         $"It takes about {SecondsPerSpeaker} seconds a speaker.";
 
     /// <summary>
-    /// Ceiling rounds 9.3 up to 10.
+    /// Each round's wake and chirp spacing, 3 × (1 + 2.1) = 9.3 s, which Ceiling rounds up to 10.
     /// </summary>
-    private static readonly int SecondsPerSpeaker = (int)Math.Ceiling(9.3);
+    private static readonly int SecondsPerSpeaker = (int)Math.Ceiling(AutoSync.Rounds * (AutoSync.WakeSeconds + AutoSync.SpacingSeconds));
 
     private void RefreshMicrophones()
     {

@@ -103,7 +103,7 @@ public sealed partial class SpeakerViewModel : ObservableObject
     /// 0 and 2000.
     /// </summary>
     [RelayCommand]
-    private void Nudge(string ms) => DelayMs = Math.Clamp(DelayMs + int.Parse(ms), 0, 2000);
+    private void Nudge(string ms) => DelayMs = Math.Clamp(DelayMs + int.Parse(ms), 0, Audio.DelayLine.MaxDelayMs);
 
     /// <param name="level">this speaker's current meter level</param>
     /// <param name="engineOn">whether the playback engine is running</param>
