@@ -209,8 +209,8 @@ public sealed class Engine : IDisposable
             speaker.Eq = own ?? [];
         }
         // Every playing speaker is updated, since the shared gains are part of each total.
-        foreach(Speaker persisted in speakers.Values)
-            persisted.Equalizer?.SetGains(EqFor(persisted));
+        foreach(Speaker speaker in speakers.Values)
+            speaker.Equalizer?.SetGains(EqFor(speaker));
     }
 
     float[] EqFor(Speaker speaker)

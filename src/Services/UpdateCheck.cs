@@ -147,9 +147,9 @@ public sealed class UpdateCheck
             // Asks caches along the way not to serve an older copy of the version file.
             request.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true };
 
-            using var r = await Http.SendAsync(request);
-            r.EnsureSuccessStatusCode();
-            var (version, page) = Read(await r.Content.ReadAsStringAsync());
+            using var response = await Http.SendAsync(request);
+            response.EnsureSuccessStatusCode();
+            var (version, page) = Read(await response.Content.ReadAsStringAsync());
 
             Newest = version;
             PageUrl = page;

@@ -109,15 +109,14 @@ public static class AutoSync
         if (source is { } sharing)
         {
             var heard = sharing.Rec.Samples();
-            var clock = Chirp.Make(sharing.Rec.SampleRate);
-            // Used as the search length, not a start: 0.5 s past the ask, e.g. 24 000 samples at
-            // 48 kHz.
-            var from = (int)(SourceStartSeconds * sharing.Rec.SampleRate);
+            var sourceTemplate = Chirp.Make(sharing.Rec.SampleRate);
+            // The search length: 0.5 s past the ask, e.g. 24 000 samples at 48 kHz.
+            var searchLength = (int)(SourceStartSeconds * sharing.Rec.SampleRate);
             foreach (var asked in sourceAsked)
             {
                 var index = sharing.Rec.IndexAt(asked);
                 if (index is not { } i) continue;
-                var arrival = Correlator.Find(heard, i, from, clock);
+                var arrival = Correlator.Find(heard, i, searchLength, sourceTemplate);
                 // Only clearly heard source chirps count. Their time goes back onto the shared
                 // clock, so the microphone can place them like any other send.
                 if (arrival is { Clarity: >= Correlator.MinClarity } a
@@ -150,8 +149,8 @@ public static class AutoSync
                     : "nothing");
                 // Faint arrivals are kept too. Settle decides whether they are enough. Example: 4
                 // 800 samples past the send at 48 kHz is 100 ms.
-                if (arrival is { Clarity: >= Correlator.FaintClarity } crisp)
-                    heard.Add(((crisp.Index - from) * 1000.0 / microphone.SampleRate, crisp.Clarity));
+                if (arrival is { Clarity: >= Correlator.FaintClarity } counted)
+                    heard.Add(((counted.Index - from) * 1000.0 / microphone.SampleRate, counted.Clarity));
             }
             // One measurement is added per device, so list.Count + 1 is this device's position.
             AppLog.Info($"Sync, device {list.Count + 1} (in the order of Sync heard), {report.Count} chirps: {string.Join("; ", report)}");

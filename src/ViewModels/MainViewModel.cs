@@ -225,18 +225,17 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
         if (back is not null)
         {
-            var back0 = back;
             // Windows' sound goes back only when that device can still be opened. The opened
             // device is released at once.
-            var gone = AudioDevices.Open(back0);
-            if (gone is not null)
+            var device = AudioDevices.Open(back);
+            if (device is not null)
             {
-                gone.Dispose();
+                device.Dispose();
                 try
                 {
-                    AudioDevices.MakeWindowsOutput(back0);
+                    AudioDevices.MakeWindowsOutput(back);
                     // Updated only after Windows accepted the switch.
-                    WindowsOutputId = back0;
+                    WindowsOutputId = back;
                     AppLog.Info("Windows' sound went back where it was");
                 }
                 catch (Exception ex) when (ex is COMException or InvalidCastException)
