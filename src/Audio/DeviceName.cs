@@ -27,7 +27,7 @@ public static partial class DeviceName
         // With any other first part, the order is reversed and a leading "2- " is taken off the
         // driver.
         return Kinds.Contains(first, StringComparer.OrdinalIgnoreCase)
-            ? (match.Groups["inner"].Value + match.Groups["number"].Value, first)
+            ? (inner + number, first)
             : (first + number, DriverIndex().Replace(inner, ""));
     }
     /// <summary>

@@ -424,7 +424,7 @@ public sealed class Engine : IDisposable
                     hissed[frame * channels + channel] = sample;
             }
             // The count still advances while hushed, so the ticks stay in step once the hush ends.
-            captured += frames; // ticks keep their time
+            captured += frames;
             // Read once, so every line agrees on which one gets the hiss for this packet.
             var on = hissSpeaker?.Line;
             foreach(DelayLine line in lines)

@@ -87,8 +87,7 @@ public sealed class RenderStream : IDisposable
         // The block only grows, so steady-state feeding allocates nothing on the audio thread.
         if (block.Length < n)
             block = new float[n];
-        var s = block.AsSpan(0, n);
-        fill(s);
+        fill(block.AsSpan(0, n));
 
         // GetBuffer takes frames, while the copy takes the sample count.
         var data = render.GetBuffer(free);

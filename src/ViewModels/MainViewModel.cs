@@ -118,7 +118,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     public partial OutputDevice? SelectedSource { get; set; }
 
     public string SharedEqualizerTitle =>
-        SelectedSource is { } source ? "Every speaker except " + DeviceName.Split(source.Name).Item1 : "Every speaker";
+        SelectedSource is { } source ? "Every speaker except " + DeviceName.Split(source.Name).Device : "Every speaker";
 
     [ObservableProperty]
     public partial bool IsOn { get; set; }
@@ -376,7 +376,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         try
         {
-            System.Diagnostics.Process.Start("explorer.exe", Services.PackagedFolders.ForExplorer(AppLog.Folder));
+            Process.Start("explorer.exe", Services.PackagedFolders.ForExplorer(AppLog.Folder));
         }
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
         {
@@ -402,7 +402,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         var target = File.Exists(here) ? here : fallback;
         try
         {
-            System.Diagnostics.Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
         }
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
         {
@@ -548,7 +548,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
         try
         {
-            System.Diagnostics.Process.Start(new ProcessStartInfo(updates.PageUrl) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(updates.PageUrl) { UseShellExecute = true });
         }
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
         {
@@ -1296,7 +1296,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         try
         {
-            System.Diagnostics.Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
         }
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
         {

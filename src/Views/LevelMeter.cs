@@ -54,7 +54,7 @@ public sealed class LevelMeter : FrameworkElement
         int lit = (int)Math.Round(Level * count);
         // The peak marks the top block that the same fraction would light. With 16 blocks, 0.5
         // lights blocks 0 to 7 and puts the peak on 7. A peak of 0 or less shows no peak block.
-        int peak = Peak > 0F ? Math.Clamp((int)Math.Ceiling(Peak * count) - 1, 0, count - 1) : -1;
+        int peak = Peak > 0 ? Math.Clamp((int)Math.Ceiling(Peak * count) - 1, 0, count - 1) : -1;
 
         for (int i = 0; i < count; i++)
         {
